@@ -130,6 +130,7 @@ namespace PowerAwareApp {
 		/// reference as the native queue options struct. dwSize is filled from its own marshalled
 		/// size.
 		/// </summary>
+		[StructLayout(LayoutKind.Sequential)]
 		private class MSGQUEUEOPTIONS {
 			public int dwSize;
 			public int dwFlags;
@@ -559,7 +560,7 @@ namespace PowerAwareApp {
 				SetForegroundWindow(GetDesktopWindow());
 			}
 	
-			appPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase.ToString());
+			appPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 			if (!appPath.EndsWith("\\"))
 				appPath = appPath + "\\";
 

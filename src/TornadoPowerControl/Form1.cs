@@ -119,6 +119,7 @@ namespace TornadoPowerControl
 			POWER_STATE_RESET	= 0x800000
 		}
 
+		[StructLayout(LayoutKind.Sequential)]
 		private class MSGQUEUEOPTIONS
 		{
 			public int dwSize;
@@ -309,6 +310,7 @@ namespace TornadoPowerControl
 
 		SYSTEM_POWER_STATUS_EX2 stateSystemPowerStatus2 = new SYSTEM_POWER_STATUS_EX2();
 
+		[StructLayout(LayoutKind.Sequential)]
 		public class SYSTEM_POWER_STATUS_EX2
 		{
 			public ACLineStatus ACLineStatus;
@@ -797,9 +799,9 @@ namespace TornadoPowerControl
 				this.Close();
 				return ;
 			}
-			// CodeBase gives the directory of the executable. The link files and OmapClock.exe are
+			// The executable's location gives its directory. The link files and OmapClock.exe are
 			// looked up there, with a trailing backslash.
-			appPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase.ToString());
+			appPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 			if(!appPath.EndsWith("\\"))
 				appPath = appPath + "\\";
 			m_th.Start();
