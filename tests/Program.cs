@@ -162,17 +162,18 @@ namespace Tests
 					dup2(saved, 1);
 				}
 			}
-			return File.ReadAllLines(file);
+			return File.ReadAllLines(file).Where(line => line.StartsWith("clock")).ToArray();
 		}
 
 		/// <summary>Clicks a menu that shows a message box, and gives back the box's text once it is closed.</summary>
 		public string MessageBoxText(string menu, string title)
 		{
-			Form.BeginInvoke((Action)(() => Click(menu)));
+			IAsyncResult shown = Form.BeginInvoke((Action)(() => Click(menu)));
 			Form box = null;
-			Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title)) != null, title, false);
+			Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title)) != null && box.IsHandleCreated && box.Visible, title, false);
 			string text = (string)Field("msgbox_text", box);
 			box.Invoke((Action)box.Close);
+			Form.EndInvoke(shown);
 			return text;
 		}
 
