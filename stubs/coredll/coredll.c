@@ -133,7 +133,8 @@ int ReadMsgQueue(object *o, uint8_t *buffer, uint32_t size, uint32_t *read, int 
 		memcpy(buffer, m->data, m->size);
 		*read = m->size;
 		*flags = 0;
-		o->q->first = m->next;
+		if (!(o->q->first = m->next))
+			o->q->last = NULL;
 		o->q->count--;
 		free(m);
 		ok = 1;
@@ -239,7 +240,7 @@ int SetSystemPowerState(const char *name, uint32_t flags, int options)
 		for (uint32_t i = 0; i < length / 2; i++)
 			m->data[12 + 2 * i] = (uint8_t)name[i];
 		m->size = size;
-		if (q->last && q->first)
+		if (q->last)
 			q->last->next = m;
 		else
 			q->first = m;
