@@ -80,7 +80,7 @@ namespace Tests
 				Assert.Equal("116", Program.Setting("CPUSpeed"));
 				Assert.Equal("116 MHz", app.Text("cpuSpeed"));
 
-				Microsoft.Win32.Registry.LocalMachine.CreateSubKey("Software\\TornadoPowerControl").SetValue("CPUSpeed", "-clock 5");
+				Program.Setting("CPUSpeed", "-clock 5");
 				app.Click("menuFullPower");
 				app.Until(() => app.Text("cpuSpeed") == "OMAPClock failed!", "the bad speed refused");
 			}

@@ -43,7 +43,7 @@ namespace Tests
 		{
 			Registry.LocalMachine.DeleteSubKeyTree(Settings, false);
 			for (int i = 0; i < settings.Length; i += 2)
-				Registry.LocalMachine.CreateSubKey(Settings).SetValue(settings[i], settings[i + 1]);
+				Setting(settings[i], settings[i + 1]);
 			foreach (string link in Directory.GetFiles(Folder, "*.lnk"))
 				File.Delete(link);
 			// A new process starts with the statics as declared.
@@ -134,6 +134,11 @@ namespace Tests
 		public static string Setting(string name)
 		{
 			return (string)Registry.LocalMachine.CreateSubKey(Settings).GetValue(name);
+		}
+
+		public static void Setting(string name, string value)
+		{
+			Registry.LocalMachine.CreateSubKey(Settings).SetValue(name, value);
 		}
 
 		public static void Link(string name, string text, bool runnable)
