@@ -185,8 +185,11 @@ namespace Tests
 				Assert.Equal("POWER_STATE_ON", app.Text("LabelSystemPowerStateFlag", debug));
 				Assert.Equal("D3", app.Text("LabelDevicePowerStateFlag", debug));
 				Assert.Equal("- mA (Current Drain)\r\n- mV (Battery Voltage)\r\n-", app.Text("LabelSystemPowerDrain", debug));
+				// The sampler, started by the first transition, fills the load on its own.
+				app.Until(() => app.Text("CPULoadAverageShort", debug) != "---%", "a load sample");
 				app.Invoke(() => ((Timer)app.Field("timerCPUSample")).Enabled = false);
-				Sample(app, 100);
+				for (int i = 0; i < 10; i++)
+					Sample(app, 100);
 				Assert.Matches("^(99|100)%$", app.Text("CPULoadAverageShort", debug));
 
 				foreach (var entry in new[] { "BAT0/type=Battery", "BAT0/voltage_now=3900000", "BAT0/current_now=250000", "AC/type=Mains", "AC/online=1" })

@@ -853,9 +853,10 @@ namespace TornadoPowerControl
 							this.stateSystemPowerStateString = stateSystemPowerStateString;
 							stateSystemPowerStateFlag = pb.Flags;
 							updateRequested = false;
-							// Invoke runs the handler on the UI thread and blocks this thread
-							// until the handler returns.
-							this.Invoke((EventHandler)PowerTransitionEventHandler);
+							// The handler runs on the UI thread and this thread waits until it
+							// returns. BeginInvoke posts it there: Mono runs Invoke on the calling
+							// thread while the form is loading, and timers enabled here never tick.
+							this.EndInvoke(this.BeginInvoke((EventHandler)PowerTransitionEventHandler));
 						}
 					}
 				}
