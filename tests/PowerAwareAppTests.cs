@@ -46,6 +46,9 @@ namespace Tests
 				transition("useridle", "Failed to start process Power_UserIdle.lnk", "D4");
 				transition("on", "Started process Power_On.lnk", "D0");
 				transition("resuming", "Unknown state!", "D0");
+
+				Program.SetSystemPowerState("on", 0x10000, 0);
+				app.Until(() => app.Text("systemPowerStateFlag") == "POWER_STATE_ON", "the device's on flag named");
 			}
 		}
 

@@ -75,7 +75,7 @@ namespace PowerAwareApp {
 		#region Powerstate
 		[FlagsAttribute]
 			private enum PowerState {
-			POWER_STATE_ON =       0x10010000,   // full on: full price!
+			POWER_STATE_ON =       0x00010000,   // full on: full price!
 			POWER_STATE_OFF =      0x00020000,   // device is off but can be resumed or resetted.
 			POWER_STATE_CRITICAL = 0x00040000,   // critical off: don't resume without external intervention
 			POWER_STATE_BOOT =     0x00080000,   // boot state is set after RESET
@@ -550,6 +550,7 @@ namespace PowerAwareApp {
 				m_hQueue = CreateMsgQueue("PowerEventWaitQueue", new MSGQUEUEOPTIONS());
 			} catch (MissingMethodException) {
 				MessageBox.Show("This application uses API not available on current platform. Supported platforms are Windows CE.NET 4.1 devices, such as Windows Mobile 2003", "Error");
+				timeToExit = true;
 				this.Close();
 				return;
 			}
@@ -855,8 +856,8 @@ namespace PowerAwareApp {
 		}
 
 		private void Form1_Closing(object sender, CancelEventArgs e) {
-			// Closing is refused unless it comes from the Exit menu, so any other close request
-			// leaves the app running.
+			// Closing is refused unless it comes from the Exit menu or from a load on a platform
+			// that lacks the queue API, so any other close request leaves the app running.
 			if(!timeToExit) { e.Cancel = true; }
 		}
 

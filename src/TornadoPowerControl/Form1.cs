@@ -110,7 +110,7 @@ namespace TornadoPowerControl
 		[Flags]
 		private enum PowerState
 		{
-			POWER_STATE_ON		= 0x10010000,
+			POWER_STATE_ON		= 0x10000,
 			POWER_STATE_OFF		= 0x20000,
 			POWER_STATE_CRITICAL = 0x40000,
 			POWER_STATE_BOOT		= 0x80000,

@@ -19,7 +19,7 @@
 #define WAIT_TIMEOUT 0x102
 #define EVENT_SET 3
 #define PBT_TRANSITION 1
-#define POWER_STATE_ON 0x10010000
+#define POWER_STATE_ON 0x10000
 
 typedef struct {
 	uint32_t dwSize, dwFlags, dwMaxMessages, cbMaxMessage, bReadAccess;
