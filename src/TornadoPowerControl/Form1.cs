@@ -796,6 +796,7 @@ namespace TornadoPowerControl
 				MessageBox.Show("This application uses API not available on current " +
 					"platform. Supported platforms are Windows CE.NET 4.1 devices, such " +
 					"as Windows Mobile 2003", "Error");
+				timeToExit = true;
 				this.Close();
 				return ;
 			}
@@ -1050,19 +1051,21 @@ namespace TornadoPowerControl
 			try
 			{
 				// For any target other than 180, the clock is first set to 180 and then to the
-				// target. Both processes are started without waiting for either to finish, so
-				// their order of completion is not enforced here.
+				// target. The target is set only once the 180 run has finished.
 				if(speed != "180")
 				{
 					proc = new Process();
 					proc.StartInfo.FileName = appPath + "OmapClock.exe";
 					proc.StartInfo.Arguments = "-clock " + "180";
 					proc.Start();
+					proc.WaitForExit();
+					proc.Close();
 				}
 				proc = new Process();
 				proc.StartInfo.FileName = appPath + "OmapClock.exe";
 				proc.StartInfo.Arguments = "-clock " + speed;
 				proc.Start();
+				proc.Close();
 				
 				if(settingCPUAutomatic == "true")
 				{
@@ -1152,6 +1155,7 @@ namespace TornadoPowerControl
 			{
 				LabelAppStatus.Text = LabelAppStatus.Text + "Skipped " + linkFile + " (File Does Not Exist)";
 			}
+			proc.Close();
 		}
 
 		private double Average(double[] num)
@@ -1309,8 +1313,8 @@ namespace TornadoPowerControl
 
 		private void Form1_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
-			// Closing is cancelled unless it comes from the Exit menu. Any other close only leaves
-			// the app running in the background.
+			// Closing is cancelled unless it comes from the Exit menu or from a load on a platform
+			// that lacks the queue API. Any other close only leaves the app running in the background.
 			if(!timeToExit)
 			{
 				e.Cancel = true;
