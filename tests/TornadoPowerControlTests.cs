@@ -95,7 +95,7 @@ namespace Tests
 			using (Program app = Main(new string[0]))
 			{
 				string[] clock = Program.Clock(() => app.Click("menuCPU204"), "clock set to 180 MHz", "clock set to 204 MHz");
-				Assert.Equal(new[] { "clock set to 180 MHz", "clock set to 204 MHz" }, clock.OrderBy(line => line));
+				Assert.Equal(new[] { "clock set to 180 MHz", "clock set to 204 MHz" }, clock);
 				Assert.Equal("204", Program.Setting("CPUSpeed"));
 				Assert.Equal("Manual - 204 MHz", app.Text("LabelCPUSpeed"));
 				Assert.True(app.Is("menuCPU204"));
