@@ -48,7 +48,7 @@ namespace PowerAwareApp {
 		[DllImport("aygshell.dll")]
 		static extern void SHNavigateBack();
 		
-		[DllImport("coredll.dl")]
+		[DllImport("coredll.dll")]
 		public static extern void keybd_event(byte bVk, byte bScan, uint dwFlags, uint dwExtraInfo);
 
 		[DllImport("coredll.dll")]

@@ -87,7 +87,7 @@ namespace TornadoPowerControl
 		[DllImport("aygshell.dll")]
 		private static extern void SHNavigateBack();
 
-		[DllImport("coredll.dl")]
+		[DllImport("coredll.dll")]
 		public static extern void keybd_event(byte bVk, byte bScan, uint dwFlags, uint dwExtraInfo);
 
 		private const int VK_SHIFT = 0x10;
