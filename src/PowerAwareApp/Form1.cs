@@ -503,9 +503,9 @@ namespace PowerAwareApp {
 			// Forces the system on, then sets the backlight to D0 first so it is lit before it may
 			// be lowered to D3 for dim.
 			SetSystemPowerState(null, PowerState.POWER_STATE_ON, 0);
-			SetDevicePower("BKL1:", 1, DevicePowerState.D0);
+			SetDevicePower("BKL1:", POWER_NAME, DevicePowerState.D0);
 			if (lowLight == true) {
-				SetDevicePower("BKL1:", 1, DevicePowerState.D3);
+				SetDevicePower("BKL1:", POWER_NAME, DevicePowerState.D3);
 			}
 
 			// A parked window whose title is alarmGUID marks a running instance, because
@@ -703,7 +703,7 @@ namespace PowerAwareApp {
 			RegistryEventHandler();
 
 			DevicePowerState BklState;
-			GetDevicePower("BKL1:", 1, out BklState);
+			GetDevicePower("BKL1:", POWER_NAME, out BklState);
 			bool b;
 		
 			systemPowerStateFlag.Text = PState.ToString();
@@ -719,9 +719,9 @@ namespace PowerAwareApp {
 			// String.Compare is case-sensitive here, so only the exact lower-case names "on",
 			// "backlightoff" and "useridle" are handled; any other name is only reported.
 			if (String.Compare("on", PStateS) == 0) {
-				SetDevicePower("BKL1:", 1, DevicePowerState.D0);
+				SetDevicePower("BKL1:", POWER_NAME, DevicePowerState.D0);
 				if (lowLight == true) {
-					SetDevicePower("BKL1:", 1, DevicePowerState.D3);
+					SetDevicePower("BKL1:", POWER_NAME, DevicePowerState.D3);
 				}
 
 				string CPUCurrent;
@@ -746,7 +746,7 @@ namespace PowerAwareApp {
 					appStatus.Text = appStatus.Text + "Failed to start process Power_On.lnk";
 				}
 			} else if (String.Compare("backlightoff", PStateS) == 0) {
-				SetDevicePower("BKL1:", 1, DevicePowerState.D3);
+				SetDevicePower("BKL1:", POWER_NAME, DevicePowerState.D3);
 				proc = new OpenNETCF.Diagnostics.Process();
 				proc.StartInfo.FileName = appPath + "Power_BacklightOff.lnk";
 				b = proc.Start();
@@ -756,7 +756,7 @@ namespace PowerAwareApp {
 					appStatus.Text = appStatus.Text + "Failed to start process Power_BacklightOff.lnk";
 				}
 			} else if (String.Compare("useridle", PStateS) == 0) {
-				SetDevicePower("BKL1:", 1, DevicePowerState.D4);
+				SetDevicePower("BKL1:", POWER_NAME, DevicePowerState.D4);
 				proc = new OpenNETCF.Diagnostics.Process();
 				proc.StartInfo.FileName = appPath + "Power_UserIdle.lnk";
 				b = proc.Start();
@@ -768,7 +768,7 @@ namespace PowerAwareApp {
 			} else {
 				appStatus.Text = appStatus.Text + "Unknown state!";
 			}
-			GetDevicePower("BKL1:", 1, out BklState);
+			GetDevicePower("BKL1:", POWER_NAME, out BklState);
 			devicePowerStateFlag.Text = BklState.ToString();
 		}
 
@@ -829,8 +829,8 @@ namespace PowerAwareApp {
 			RegistrySetValue("Display", "Dim");
 			// If the link is deleted (the scrollwheel), a PowerTransitionEventHandler is not fired, force it.
 			updateRequested = true;
-			SetDevicePower("BKL1:", 1, DevicePowerState.D0);
-			SetDevicePower("BKL1:", 1, DevicePowerState.D3);
+			SetDevicePower("BKL1:", POWER_NAME, DevicePowerState.D0);
+			SetDevicePower("BKL1:", POWER_NAME, DevicePowerState.D3);
 			// Requesting the on state produces a transition broadcast, so the handler reapplies
 			// the backlight and CPU settings.
 			SetSystemPowerState(null, PowerState.POWER_STATE_ON, 0);
@@ -840,7 +840,7 @@ namespace PowerAwareApp {
 			lowLight = false;
 			RegistrySetValue("Display", "Bright");
 			updateRequested = true;
-			SetDevicePower("BKL1:", 1, DevicePowerState.D0);
+			SetDevicePower("BKL1:", POWER_NAME, DevicePowerState.D0);
 			SetSystemPowerState(null, PowerState.POWER_STATE_ON, 0);
 		}
 
@@ -871,7 +871,7 @@ namespace PowerAwareApp {
             finally {
                 // Hands backlight control back by clearing this app's requested device state, even
                 // if the calls above threw.
-                SetDevicePower("BKL1:", 1, DevicePowerState.Unspecified);
+                SetDevicePower("BKL1:", POWER_NAME, DevicePowerState.Unspecified);
             }
 		}
 
