@@ -684,7 +684,6 @@ namespace PowerAwareApp {
 				}
 			}
 			OpenNETCF.Diagnostics.Process proc = new OpenNETCF.Diagnostics.Process();
-			proc = new OpenNETCF.Diagnostics.Process();
 			proc.StartInfo.FileName = appPath + "OmapClock.exe";
 			proc.StartInfo.Arguments = "-clock " + speed;
 			bool b = proc.Start();
@@ -698,7 +697,7 @@ namespace PowerAwareApp {
 		}
 
 		private void PowerTransitionEventHandler(object sender, EventArgs e) {
-			OpenNETCF.Diagnostics.Process proc = new OpenNETCF.Diagnostics.Process();
+			OpenNETCF.Diagnostics.Process proc;
 
 			RegistryEventHandler();
 

@@ -1042,7 +1042,7 @@ namespace TornadoPowerControl
 
 		public bool RunOMAPClock(string speed)
 		{
-			Process proc = new Process();
+			Process proc;
 			try
 			{
 				UpdateMenuFlags();
