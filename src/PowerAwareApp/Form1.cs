@@ -142,7 +142,7 @@ namespace PowerAwareApp {
 				dwFlags = 0;
 				dwMaxMessages = 20;
 				cbMaxMessage = 100;
-				bReadAccess = (int) 0;
+				bReadAccess = 0;
 			}
 		}
 		
@@ -458,7 +458,7 @@ namespace PowerAwareApp {
 			// Initial Display State
 	
 			string dspMode = RegistryGetValue("Display");
-			if ((dspMode != null)) {
+			if (dspMode != null) {
 				if (dspMode == "Dim") {
 					lowLight = true;
 				}
@@ -467,7 +467,7 @@ namespace PowerAwareApp {
 			string CPUSpeed = RegistryGetValue("CPUSpeed");
 
 			// Seeds the default clock, so the power handler normally finds a stored speed.
-			if ((CPUSpeed == null)) {
+			if (CPUSpeed == null) {
 				RegistrySetValue("CPUSpeed", "180");
 			}
 						
@@ -775,7 +775,7 @@ namespace PowerAwareApp {
 			nint hQueue;
 			
 			MSGQUEUEOPTIONS Options = new MSGQUEUEOPTIONS();
-			Options.bReadAccess = (int) 1;
+			Options.bReadAccess = 1;
 			// Opens the same named queue as Form1_Load but with read access. The form's handle is
 			// only given to RequestPowerNotifications, and this one is used for reading.
 			hQueue = CreateMsgQueue("PowerEventWaitQueue", Options);
