@@ -698,32 +698,32 @@ namespace TornadoPowerControl
 				settingCPUAutomatic = tempValue.ToLower();
 			}
 
-			string temp1 = RegistryGetValue("CPUAuto1");
-			if(temp1 ==null)
+			tempValue = RegistryGetValue("CPUAuto1");
+			if(tempValue == null)
 			{
 				RegistrySetValue("CPUAuto1", "132");
 				settingCPUAuto1 = "132";
 			}
 			else
-			{ settingCPUAuto1 = temp1; }
+			{ settingCPUAuto1 = tempValue; }
 
-			string temp2 = RegistryGetValue("CPUAuto2");
-			if(temp2 ==null)
+			tempValue = RegistryGetValue("CPUAuto2");
+			if(tempValue == null)
 			{
 				RegistrySetValue("CPUAuto2", "180");
 				settingCPUAuto2 = "180";
 			}
 			else
-			{ settingCPUAuto2 = temp2; }
+			{ settingCPUAuto2 = tempValue; }
 
-			string temp3 = RegistryGetValue("CPUAuto3");
-			if(temp3 ==null)
+			tempValue = RegistryGetValue("CPUAuto3");
+			if(tempValue == null)
 			{
 				RegistrySetValue("CPUAuto3", "228");
 				settingCPUAuto3 = "228";
 			}
 			else
-			{ settingCPUAuto3 = temp3; }
+			{ settingCPUAuto3 = tempValue; }
 
 			
 			tempValue = RegistryGetValue("CPUSpeedIndicator");
@@ -843,15 +843,15 @@ namespace TornadoPowerControl
 					ReadMsgQueue(hReadQ, pb.Data, pb.Data.Length, out buffSize, 0, out dwFlags);
 					if((pb.Message & PowerEventType.PBT_TRANSITION) == PowerEventType.PBT_TRANSITION)
 					{
-						string stateSystemPowerStateString = Encoding.Unicode.GetString(pb.SystemPowerState, 0, pb.SystemPowerState.Length);
+						string newSystemPowerStateString = Encoding.Unicode.GetString(pb.SystemPowerState, 0, pb.SystemPowerState.Length);
 						// A notification is forwarded only when the flags or the state name
 						// changed, or when a menu action set updateRequested. Repeated identical
 						// transitions are ignored.
 						if(pb.Flags != stateSystemPowerStateFlag ||
 							updateRequested == true ||
-							this.stateSystemPowerStateString != stateSystemPowerStateString)
+							stateSystemPowerStateString != newSystemPowerStateString)
 						{
-							this.stateSystemPowerStateString = stateSystemPowerStateString;
+							stateSystemPowerStateString = newSystemPowerStateString;
 							stateSystemPowerStateFlag = pb.Flags;
 							updateRequested = false;
 							// The handler runs on the UI thread and this thread waits until it
@@ -1382,8 +1382,8 @@ namespace TornadoPowerControl
 			// The load is the share of elapsed time that was not idle. For example, 250 ms elapsed
 			// with 200 ms idle gives 100 - 20000/250 = 100 - 80 = 20 percent. The guard above
 			// keeps thisDeltaTick at 150 or more, so this division never sees zero.
-			int temp = 100 - (thisDeltaIdle * 100) / thisDeltaTick;
-			cpuSampleShort.Add(temp);
+			int percentLoad = 100 - (thisDeltaIdle * 100) / thisDeltaTick;
+			cpuSampleShort.Add(percentLoad);
 			if(cpuSampleShort.Count > 10)
 			{
 				cpuSampleShort.RemoveAt(0);
@@ -1392,7 +1392,7 @@ namespace TornadoPowerControl
 			// long average covers up to 100 samples, about 25 s. Both lists always get a sample
 			// added first, so Average never sees an empty array.
 			percentLoadAvgShort = (int)Average((double[])cpuSampleShort.ToArray(typeof(double)));
-			cpuSampleLong.Add(temp);
+			cpuSampleLong.Add(percentLoad);
 			if(cpuSampleLong.Count > 100)
 			{
 				cpuSampleLong.RemoveAt(0);
