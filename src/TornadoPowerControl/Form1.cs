@@ -1324,12 +1324,9 @@ namespace TornadoPowerControl
 			RunOMAPClock("180");
 			try
 			{
-				try
-				{
-					EventModify(m_hEvtQuit, EVENT_SET);
-				}
-				catch {}
+				EventModify(m_hEvtQuit, EVENT_SET);
 			}
+			catch {}
 			finally
 			{
 				SetDevicePower("BKL1:", POWER_NAME, DevicePowerState.Unspecified);
