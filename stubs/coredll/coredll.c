@@ -298,31 +298,29 @@ int GetIdleTime(void)
 	return (int)(idle * 1000 / hz / (cpus > 0 ? cpus : 1));
 }
 
-static long long read_number(const char *dir, const char *entry, const char *file)
+/* Reads the first line of dir/entry/file into text; 0 when the file can't be read. */
+static int read_line(const char *dir, const char *entry, const char *file, char *text, int size)
 {
-	char path[1024], text[64];
-	long long value = -1;
+	char path[1024];
 	snprintf(path, sizeof path, "%s/%s/%s", dir, entry, file);
 	FILE *f = fopen(path, "r");
-	if (f) {
-		if (fgets(text, sizeof text, f))
-			value = strtoll(text, NULL, 10);
-		fclose(f);
-	}
-	return value;
+	if (!f)
+		return 0;
+	int ok = fgets(text, size, f) != NULL;
+	fclose(f);
+	return ok;
+}
+
+static long long read_number(const char *dir, const char *entry, const char *file)
+{
+	char text[64];
+	return read_line(dir, entry, file, text, sizeof text) ? strtoll(text, NULL, 10) : -1;
 }
 
 static int has_type(const char *dir, const char *entry, const char *type)
 {
-	char path[1024], text[64] = "";
-	snprintf(path, sizeof path, "%s/%s/type", dir, entry);
-	FILE *f = fopen(path, "r");
-	if (!f)
-		return 0;
-	if (!fgets(text, sizeof text, f))
-		text[0] = 0;
-	fclose(f);
-	return strncmp(text, type, strlen(type)) == 0;
+	char text[64];
+	return read_line(dir, entry, "type", text, sizeof text) && strncmp(text, type, strlen(type)) == 0;
 }
 
 /* Fills the status from the first battery under the power-supply folder; the line is on when
