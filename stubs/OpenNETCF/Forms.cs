@@ -6,6 +6,12 @@ namespace OpenNETCF.Windows.Forms
 	{
 		private readonly System.Windows.Forms.NotifyIcon icon = new System.Windows.Forms.NotifyIcon();
 
+		public NotifyIcon()
+		{
+			// Take the icon out of the tray as the program ends, as the device does; left to Mono's finalizer, that X11 call can block shutdown.
+			System.Windows.Forms.Application.ApplicationExit += delegate { icon.Dispose(); };
+		}
+
 		public System.Drawing.Icon Icon
 		{
 			get { return icon.Icon; }
