@@ -8,7 +8,8 @@ namespace OpenNETCF.Windows.Forms
 
 		public NotifyIcon()
 		{
-			// Take the icon out of the tray as the program ends, as the device does; left to Mono's finalizer, that X11 call can block shutdown.
+			// Take the icon out of the tray as the program ends, as the device does; left to
+			// Mono's finalizer, that X11 call can block shutdown.
 			System.Windows.Forms.Application.ApplicationExit += delegate { icon.Dispose(); };
 		}
 
